@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace NorriTor;
+
+public partial class App : Application
+{
+}
