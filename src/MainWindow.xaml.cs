@@ -8,7 +8,8 @@ namespace NorriTor;
 
 public partial class MainWindow : Window
 {
-    private const string ApiBase = "https://license-server.example/api.php";
+    // NORRITOR_API_BASE, when set, is the full address of api.php.
+    private static readonly string ApiBase = Environment.GetEnvironmentVariable("NORRITOR_API_BASE") ?? "https://license-server.example/api.php";
 
     private readonly HttpClient _http = new HttpClient();
     private readonly string _savePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "NorriTor", "license.txt");
