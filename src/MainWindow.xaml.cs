@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace NorriTor;
@@ -92,7 +93,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task CheckLicenseAsync(string key)
+    private async Task CheckLicenseAsync(string key)
     {
         try
         {
